@@ -1,0 +1,251 @@
+using System;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Pridelio.ExternalApplicationUtil
+{
+    internal sealed partial class SocketListener : IExtUtilSocketInterface
+    {
+        private static SocketListener instance;
+
+        private Socket listenerSocket;
+
+        private ArrayList clients;
+
+        private bool started;
+
+        private IExternalUtilSocketOwnerInterface owner;
+
+        /// <summary>
+        /// Tracks one connected client and the offset the owner reached in its received data.
+        /// </summary>
+        internal sealed class ClientSession
+        {
+            public Socket ClientSocket;
+
+            public int ReceiveOffset;
+
+            /// <summary>
+            /// Sessions are equal when their sockets' hash codes match, so ClientSocket must be set
+            /// before Equals or GetHashCode is used.
+            /// </summary>
+            public override bool Equals(object obj)
+            {
+                if (obj == null)
+                {
+                    return false;
+                }
+                return this.GetHashCode() == obj.GetHashCode();
+            }
+
+            public override int GetHashCode()
+            {
+                return this.ClientSocket.GetHashCode();
+            }
+        }
+
+        private SocketListener(IExternalUtilSocketOwnerInterface socketOwner)
+        {
+            this.owner = socketOwner;
+            this.clients = new ArrayList();
+        }
+
+		public static SocketListener GetInstance(IExternalUtilSocketOwnerInterface socketOwner)
+        {
+            if (SocketListener.instance == null)
+            {
+                // Only the first caller's owner is stored. Later calls return the same instance
+                // with their owner ignored.
+                SocketListener.instance = new SocketListener(socketOwner);
+            }
+            return SocketListener.instance;
+        }
+
+        public void Start()
+        {
+            this.started = true;
+            try
+            {
+                if (this.listenerSocket != null)
+                {
+                    this.Stop();
+                    // Stop clears the flag, so it is set again before the new socket is built.
+                    this.started = true;
+                }
+                this.listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                // Port 0 on loopback lets the system pick a free port, read back at 76 after Bind
+                // and published.
+                IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+                this.listenerSocket.Bind(iPEndPoint);
+                this.listenerSocket.Listen(ExtUtilConnectionCommons.MaxConnections);
+                this.listenerSocket.BeginAccept(new AsyncCallback(this.OnAccept), this.listenerSocket);
+                ExtUtilConnectionCommons.Port = ((IPEndPoint)this.listenerSocket.LocalEndPoint).Port;
+            }
+            catch (SocketException ex)
+            {
+                // Socket errors are rethrown wrapped in ApplicationException. Other errors are
+                // logged and rethrown.
+                throw new ApplicationException(ex.Message, ex);
+            }
+            catch (Exception ex2)
+            {
+                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754930755) + ex2.ToString());
+                throw ex2;
+            }
+        }
+
+        public void Stop()
+        {
+            this.started = false;
+            // The client list is shared with receive callbacks, so every access takes this lock.
+            Monitor.Enter(this.clients);
+            try
+            {
+                // Walks backward so RemoveAt does not shift entries not yet visited.
+                for (int i = this.clients.Count - 1; i >= 0; i--)
+                {
+                    Socket socket = ((ClientSession)this.clients[i]).ClientSocket;
+                    if (socket != null)
+                    {
+                        try
+                        {
+                            socket.Shutdown(SocketShutdown.Both);
+                            socket.Close();
+                        }
+                        catch (SocketException ex)
+                        {
+                            ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931587) + ex.ToString());
+                        }
+                        catch (ObjectDisposedException ex2)
+                        {
+                            ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931709) + ex2.ToString());
+                        }
+                        finally
+                        {
+                            // Runs even when Shutdown or Close threw, so the socket is always
+                            // closed and its entry removed.
+                            socket.Close();
+                            this.clients.RemoveAt(i);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex3)
+            {
+                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex3.ToString());
+                throw ex3;
+            }
+            finally
+            {
+                Monitor.Exit(this.clients);
+            }
+            // The listener is closed only after the lock is released. Closing it ends the pending
+            // BeginAccept.
+            if (this.listenerSocket != null)
+            {
+                try
+                {
+                    this.listenerSocket.Close();
+                }
+                catch (SocketException ex4)
+                {
+                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931587) + ex4.ToString());
+                }
+                catch (Exception ex5)
+                {
+                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex5.ToString());
+                    throw ex5;
+                }
+            }
+        }
+
+        public void OnReceive(IAsyncResult result)
+        {
+            ExtUtilConnectionCommons.ab state = (ExtUtilConnectionCommons.ab)result.AsyncState;
+            try
+            {
+                int num = state.dc.EndReceive(result);
+                ClientSession session;
+                Monitor.Enter(this.clients);
+                try
+                {
+                    session = new ClientSession();
+                    session.ClientSocket = state.dc;
+                    // IndexOf calls ClientSession.Equals, so this throwaway session finds the
+                    // stored one wrapping the same socket. An unknown socket throws here and falls
+                    // into the cleanup below.
+                    int num2 = this.clients.IndexOf(session);
+                    if (num2 != -1)
+                    {
+                        session = (this.clients[num2] as ClientSession);
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException(StringTable.ba(754932416));
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(this.clients);
+                }
+                if (num > 0)
+                {
+                    state.de.Enqueue(state.dd, num);
+                    // ReceiveOffset is passed by ref so the owner's progress is kept on the stored
+                    // session between receives from this client.
+                    this.owner.ReceiveData(state.de, ref session.ReceiveOffset);
+                }
+                else if (DateTime.Now - state.db < TimeSpan.FromMilliseconds(2.0))
+                {
+                    Thread.Sleep(20);
+                }
+                // Receiving is re-armed with a new state object over the same buffer, at most
+                // 131072 bytes (128 KiB) per read.
+                state.dc.BeginReceive(state.dd, 0, 131072, SocketFlags.Partial, new AsyncCallback(this.OnReceive), new ExtUtilConnectionCommons.ab(state.dc, state.dd));
+            }
+            catch (Exception ex)
+            {
+                Monitor.Enter(this.clients);
+                try
+                {
+                    // Removes every entry holding this socket by reference, walking backward so
+                    // RemoveAt does not shift entries still to visit.
+                    for (int i = this.clients.Count - 1; i >= 0; i--)
+                    {
+                        if (((ClientSession)this.clients[i]).ClientSocket == state.dc)
+                        {
+                            this.clients.RemoveAt(i);
+                        }
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(this.clients);
+                }
+                if (state != null && state.dc != null)
+                {
+                    try
+                    {
+                        state.dc.Close();
+                    }
+                    catch (SocketException ex2)
+                    {
+                        ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754932272) + ex2.ToString());
+                    }
+                    catch (ObjectDisposedException ex3)
+                    {
+                        ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754932343) + ex3.ToString());
+                    }
+                }
+                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754933123) + ex.ToString());
+            }
+        }
+
+        public bool IsStarted()
+        {
+            return this.started;
+        }
+    }
+}

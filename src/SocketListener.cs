@@ -1,0 +1,259 @@
+using System;
+using System.Net.Sockets;
+using System.Diagnostics;
+using System.Threading;
+using Pridelio.ExternalApplicationUtil;
+using Pridelio.ExternalApplicationUtil.ExtUtilConnectionCommons;
+
+internal sealed partial class SocketListener : IExtUtilSocketInterface
+{
+    /// <summary>
+    /// Closes and removes every session whose ReceiveOffset equals id. The lock on clients is held
+    /// for the whole pass, so Send and OnAccept cannot change the list meanwhile. Sessions with a
+    /// null socket stay in the list.
+    /// </summary>
+    public void Stop(int id)
+    {
+        System.Threading.Monitor.Enter(clients);
+        try
+        {
+            // Iterates from the end so that RemoveAt(i) only shifts entries already visited.
+            for (int i = clients.Count - 1; i >= 0; i--)
+            {
+                Socket client;
+                ClientSession ClientInfo;
+
+                ClientInfo = (ClientSession)clients[i];
+                if (ClientInfo.ReceiveOffset == id)
+                {
+                    client = ClientInfo.ClientSocket;
+                    if (client != null)
+                    {
+                        try
+                        {
+                            client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                            client.Close();
+                        }
+                        catch (SocketException ex)
+                        {
+                            ExternalApplicationUtilLogger.WriteLog("Error SocketException (This error should not appear, but is relatively common, especially if a stale socket is killed before it has properly completed): " + ex.ToString()); 
+                        }
+                        catch (ObjectDisposedException ex)
+                        {
+                            ExternalApplicationUtilLogger.WriteLog("Error ObjectDisposedException : " + ex.ToString());
+                        }
+                        finally
+                        {
+                            // Removal sits in finally, so a session leaves the list even when
+                            // Shutdown or Close throws.
+                            clients.RemoveAt(i);
+                        }
+                    }
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ExternalApplicationUtilLogger.WriteLog("Logical error in Stop(int id)" + ex.ToString());
+            Trace.WriteLine("ExtendedTrackingAppL1 error" + ex);
+            throw ex;
+        }
+        finally
+        {
+            System.Threading.Monitor.Exit(clients);
+        }
+    }
+
+    /// <summary>
+    /// Accept callback: the listening socket arrives as AsyncState. Each call handles one
+    /// connection and then re-arms BeginAccept, so only one accept is pending at a time.
+    /// </summary>
+    public void OnAccept(IAsyncResult result)
+    {
+        Socket sock = null;
+        ClientSession client = null;
+
+        try
+        {
+            ExternalApplicationUtilLogger.WriteLog("In AcceptConnection");
+            sock = ((Socket)result.AsyncState).EndAccept(result);
+
+            // The sock for the new connection will be in the asyncState
+            client = new ClientSession();
+            client.ClientSocket = sock;
+
+            // The session is listed before receiving starts, so Send and Stop can already find it.
+            System.Threading.Monitor.Enter(clients);
+            try
+            {
+                ExternalApplicationUtilLogger.WriteLog("Monitor.Enter(_clients) three");
+
+                clients.Add(client);
+            }
+            catch (Exception ex)
+            {
+                ExternalApplicationUtilLogger.WriteLog("Logical error out of a try-catch(int id): " + ex.ToString());
+                Trace.WriteLine("ExtendedTrackingAppL1 error" + ex);
+                throw ex;
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(clients);
+            }
+            ExternalApplicationUtilLogger.WriteLog("OLD COMMENT type of socket6");
+            ConnectionState connState = new ConnectionState(sock);
+            
+            // Handle begin receiving messages from the client. If part of a message received, will buffer it
+            sock.BeginReceive(connState.buffer, 0, 131072, SocketFlags.Partial, new AsyncCallback(OnReceive), connState);
+
+            ExternalApplicationUtilLogger.WriteLog("About to do _listener.BeginAccept(new AsyncCallback(AcceptConnection), _listener);");
+            if (listener == null)
+                throw new System.NullReferenceException("_listener == null");
+
+            // Re-arming comes last, so if anything above throws, no further accept is pending
+            // unless the SocketException path calls Start.
+            listener.BeginAccept(new AsyncCallback(OnAccept), listener);
+        }
+        catch (SocketException ex)
+        {
+            ExternalApplicationUtilLogger.WriteLog("Error SocketExceptionr: " + ex.ToString());
+
+            if (sock != null)
+            {
+                sock.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                sock.Close();
+            }
+
+            if (client != null)
+            {
+                System.Threading.Monitor.Enter(clients);
+                try
+                {
+                    clients.Remove(client);
+                }
+                catch (Exception ex2)
+                {
+                    Trace.WriteLine("ExtendedTrackingAppL1 error" + ex2);
+                    throw ex2;
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(clients);
+                }
+            }
+
+            // A socket failure restarts listening through Start, while the ObjectDisposedException
+            // path below does not re-arm accepting.
+            if (listener != null)
+            {
+                Start();
+            }
+        }
+        catch (ObjectDisposedException ex)
+        {
+            ExternalApplicationUtilLogger.WriteLog("Two Error ObjectDisposedException (one is due perhaps having just paused/resumed): " + ex.ToString());
+
+            if (client != null)
+            {
+                System.Threading.Monitor.Enter(clients);
+                try
+                {
+                    clients.Remove(client);
+                }
+                catch (Exception ex2)
+                {
+                    Trace.WriteLine("ExtendedTrackingAppL1 error" + ex2);
+                    throw ex2;
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(clients);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ExternalApplicationUtilLogger.WriteLog("Logical error out of a try-catch(int id): " + ex.ToString());
+            Trace.WriteLine("ExtendedTrackingAppL1 error" + ex);
+            throw ex;
+        }
+    }
+
+    /// <summary>
+    /// Sends data to every session whose ReceiveOffset equals id. Returns true when at least one
+    /// session matched, and false for an empty list or no match.
+    /// </summary>
+    public bool Send(byte[] data, int size, int id)
+    {
+        ExternalApplicationUtilLogger.WriteLog("entering Send");
+
+        ClientSession client;
+        bool retVal = false;
+
+        ExternalApplicationUtilLogger.WriteLog("\n\nIn Send +++++++");
+
+        System.Threading.Monitor.Enter(clients);
+        try
+        {
+            ExternalApplicationUtilLogger.WriteLog("In send sending to ExtUtiliD=" + clients.Count);
+
+            // Reverse order keeps indices valid when a failed session is removed.
+            for (int i = clients.Count - 1; i >= 0; i--)
+            {
+                ExternalApplicationUtilLogger.WriteLog("\nClient #" + i + " in send");
+                client = (ClientSession)clients[i];
+                if (client != null && client.ReceiveOffset == id)
+                {
+                    try
+                    {
+                        // Set before sending, but a failed send throws instead of returning, so
+                        // true is only returned when every matching send succeeded.
+                        retVal = true;
+                        client.ClientSocket.Send(data);
+                    }
+                    catch (SocketException ex)
+                    {
+                        // The failing session is closed and dropped, then the error is rethrown as
+                        // ApplicationException, so sessions at lower indices get no data in this
+                        // call.
+                        if (client.ClientSocket != null)
+                            client.ClientSocket.Close();
+
+                        if (client != null)
+                            clients.RemoveAt(i);
+                        throw new System.ApplicationException("Send failed to connectionId", ex);
+                    }
+                    catch (ObjectDisposedException ex)
+                    {
+                        // A disposed socket is only removed, not closed again.
+                        if (client != null)
+                            clients.RemoveAt(i);
+                        throw new System.ApplicationException("Send failed to connectionId", ex);
+                    }
+                }
+                else
+                {
+                    if (client == null)
+                    {
+                        ExternalApplicationUtilLogger.WriteLog("CorneaPCToCorneaClientSocket is null");
+                    }
+                    else if (client.ReceiveOffset != id)
+                    {
+                        ExternalApplicationUtilLogger.WriteLog("Client id" + client.ReceiveOffset + " does not match known id" + id);
+                    }
+                }
+            }
+            return retVal;
+        }
+        catch (Exception ex)
+        {
+            ExternalApplicationUtilLogger.WriteLog("Logical error out of a try-catch: " + ex.ToString());
+            Trace.WriteLine("ExtendedTrackingAppL1 error" + ex);
+            throw ex;
+        }
+        finally
+        {
+            System.Threading.Monitor.Exit(clients);
+        }
+    }
+}
