@@ -3,7 +3,9 @@ using System.Net.Sockets;
 using System.Diagnostics;
 using System.Threading;
 using Pridelio.ExternalApplicationUtil;
-using Pridelio.ExternalApplicationUtil.ExtUtilConnectionCommons;
+using static Pridelio.ExternalApplicationUtil.ExtUtilConnectionCommons;
+
+namespace Pridelio.ExternalApplicationUtil;
 
 internal sealed partial class SocketListener : IExtUtilSocketInterface
 {
@@ -107,12 +109,12 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
             sock.BeginReceive(connState.buffer, 0, 131072, SocketFlags.Partial, new AsyncCallback(OnReceive), connState);
 
             ExternalApplicationUtilLogger.WriteLog("About to do _listener.BeginAccept(new AsyncCallback(AcceptConnection), _listener);");
-            if (listener == null)
+            if (listenerSocket == null)
                 throw new System.NullReferenceException("_listener == null");
 
             // Re-arming comes last, so if anything above throws, no further accept is pending
             // unless the SocketException path calls Start.
-            listener.BeginAccept(new AsyncCallback(OnAccept), listener);
+            listenerSocket.BeginAccept(new AsyncCallback(OnAccept), listenerSocket);
         }
         catch (SocketException ex)
         {
@@ -144,7 +146,7 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
 
             // A socket failure restarts listening through Start, while the ObjectDisposedException
             // path below does not re-arm accepting.
-            if (listener != null)
+            if (listenerSocket != null)
             {
                 Start();
             }

@@ -1,0 +1,51 @@
+using System;
+using System.Net.Sockets;
+using Pridelio.CMCCommon;
+
+namespace Pridelio.ExternalApplicationUtil
+{
+    public class ExtUtilConnectionCommons
+    {
+        /// <summary>
+        /// The listen backlog.
+        /// </summary>
+        public const int MaxConnections = 10;
+
+        /// <summary>
+        /// The port the listener bound to, published by Start.
+        /// </summary>
+        public static int Port;
+
+        /// <summary>
+        /// State of one receive: when it was made, the client socket, the receive buffer and a new
+        /// queue for the bytes this receive gets.
+        /// </summary>
+        public class ab
+        {
+            public DateTime db;
+            public Socket dc;
+            public byte[] dd;
+            public DynamicByteQueue de;
+
+            public ab(Socket socket, byte[] buffer)
+            {
+                this.db = DateTime.Now;
+                this.dc = socket;
+                this.dd = buffer;
+                this.de = new DynamicByteQueue();
+            }
+        }
+
+        public class ConnectionState : ab
+        {
+            public ConnectionState(Socket socket) : base(socket, new byte[131072])
+            {
+            }
+
+            public byte[] buffer
+            {
+                get { return this.dd; }
+            }
+        }
+    }
+}
