@@ -211,7 +211,7 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
                         // Set before sending, but a failed send throws instead of returning, so
                         // true is only returned when every matching send succeeded.
                         retVal = true;
-                        client.ClientSocket.Send(data);
+                        client.ClientSocket.Send(data, size, SocketFlags.None);
                     }
                     catch (SocketException ex)
                     {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -26,6 +27,51 @@ namespace Pridelio.ExternalApplicationUtil.Tests
                 client.Connect(IPAddress.Loopback, ExtUtilConnectionCommons.Port);
                 Assert.True(client.Connected);
             }
+        }
+
+        [Fact]
+        public void SendReachesOnlyTheUtilsClientsWithTheFirstLengthBytes()
+        {
+            Listener.Start();
+            using (TcpClient util7 = Join(7))
+            using (TcpClient util8 = Join(8))
+            {
+                Assert.True(Listener.Send(Encoding.ASCII.GetBytes("abcXXX"), 3, 7));
+                Assert.True(Listener.Send(Encoding.ASCII.GetBytes("deYY"), 2, 7));
+                Assert.False(Listener.Send(Encoding.ASCII.GetBytes("z"), 1, 9));
+                Listener.Stop(7);
+                Assert.Equal("abcde", ReadToEnd(util7));
+                Assert.Equal(0, util8.Available);
+            }
+        }
+
+        // Connects a client and names its util by sending the id first.
+        private static TcpClient Join(int utilId)
+        {
+            TcpClient client = new TcpClient();
+            client.ReceiveTimeout = 5000;
+            client.Connect(IPAddress.Loopback, ExtUtilConnectionCommons.Port);
+            Say(client, utilId.ToString());
+            Assert.Equal("0:" + utilId, NextReceived());
+            return client;
+        }
+
+        private static void Say(TcpClient client, string text)
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        private static string NextReceived()
+        {
+            string received;
+            Assert.True(Owner.Received.TryTake(out received, 5000));
+            return received;
+        }
+
+        private static string ReadToEnd(TcpClient client)
+        {
+            return new StreamReader(client.GetStream(), Encoding.ASCII).ReadToEnd();
         }
 
         // Records what it receives; a first message that is a number names the client's util.
