@@ -3,8 +3,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Pridelio.CMCCommon;
-using Pridelio.ExternalApplicationUtil;
 using Xunit;
 
 namespace Pridelio.ExternalApplicationUtil.Tests
@@ -18,14 +18,34 @@ namespace Pridelio.ExternalApplicationUtil.Tests
         private static readonly SocketListener Listener = SocketListener.GetInstance(Owner);
 
         [Fact]
-        public void StartListensOnLoopbackAtThePublishedPort()
+        public void StartListensAtThePublishedPortAndStartsAgainThere()
         {
             Listener.Start();
             Assert.True(Listener.IsStarted());
-            using (TcpClient client = new TcpClient())
+            int oldPort = ExtUtilConnectionCommons.Port;
+            using (TcpClient util41 = Join(41))
             {
-                client.Connect(IPAddress.Loopback, ExtUtilConnectionCommons.Port);
-                Assert.True(client.Connected);
+                Listener.Start();
+                Assert.True(Listener.IsStarted());
+                Assert.Equal("", ReadToEnd(util41));
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, oldPort));
+                Join(42).Close();
+            }
+        }
+
+        [Fact]
+        public void ReceiveHandsEachClientsBytesInOrderWithItsUtilId()
+        {
+            Listener.Start();
+            using (TcpClient util11 = Join(11))
+            using (TcpClient util12 = Join(12))
+            {
+                Say(util11, "one");
+                Assert.Equal("11:one", NextReceived());
+                Say(util12, "two");
+                Assert.Equal("12:two", NextReceived());
+                Say(util11, "three");
+                Assert.Equal("11:three", NextReceived());
             }
         }
 
@@ -42,6 +62,39 @@ namespace Pridelio.ExternalApplicationUtil.Tests
                 Listener.Stop(7);
                 Assert.Equal("abcde", ReadToEnd(util7));
                 Assert.Equal(0, util8.Available);
+            }
+        }
+
+        [Fact]
+        public void StopUtilClosesOnlyThatUtilsClients()
+        {
+            Listener.Start();
+            using (TcpClient util21 = Join(21))
+            using (TcpClient util22 = Join(22))
+            {
+                Listener.Stop(21);
+                Assert.Equal("", ReadToEnd(util21));
+                Assert.True(Listener.Send(Encoding.ASCII.GetBytes("still"), 5, 22));
+                Listener.Stop(22);
+                Assert.Equal("still", ReadToEnd(util22));
+            }
+        }
+
+        [Fact]
+        public void StopClosesEveryClientAndTheListener()
+        {
+            Listener.Start();
+            int port = ExtUtilConnectionCommons.Port;
+            using (TcpClient util31 = Join(31))
+            using (TcpClient util32 = Join(32))
+            {
+                Listener.Stop();
+                Assert.Equal("", ReadToEnd(util31));
+                Assert.Equal("", ReadToEnd(util32));
+                // Gives the ended accept time to run its callback, which must not start again.
+                Thread.Sleep(200);
+                Assert.False(Listener.IsStarted());
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
             }
         }
 
@@ -83,11 +136,13 @@ namespace Pridelio.ExternalApplicationUtil.Tests
             {
                 byte[] bytes = new byte[dataQueue.Count];
                 string text = Encoding.ASCII.GetString(bytes, 0, dataQueue.Dequeue(bytes, bytes.Length));
-                this.Received.Add(utilId + ":" + text);
+                string received = utilId + ":" + text;
                 if (utilId == 0)
                 {
                     int.TryParse(text, out utilId);
                 }
+                // Recorded after the id is set, so a test that has seen it can already send to it.
+                this.Received.Add(received);
             }
 
             public void ConnectionStatusChanged(ExtUtilConnectionCommons.ConnectionState conState)
