@@ -38,9 +38,10 @@ sealed partial class ConnectionManager:IExtUtilSocketInterface
                         }
                         finally
                         {
-                            // The entry is dropped even when Shutdown or Close threw, so a failed
-                            // close never leaves it in the list. Entries with a null socket are
-                            // kept.
+                            // The socket is closed and the entry dropped even when Shutdown or
+                            // Close threw, so a failed close never leaves it open or in the list.
+                            // Entries with a null socket are kept.
+                            s.Close();
                             sockets.RemoveAt(a);
                         }
                 }
@@ -87,7 +88,7 @@ sealed partial class ConnectionManager:IExtUtilSocketInterface
                         // Set before the send, so true means a matching entry existed. False only
                         // when nothing matched.
                         result = true;//( the destinationAddress was found)
-                        d.socket.Send(bytes);
+                        d.socket.Send(bytes, length, SocketFlags.None);
                     }
                     catch (SocketException ex)
                     {
@@ -184,7 +185,16 @@ sealed partial class ConnectionManager:IExtUtilSocketInterface
             ExternalApplicationUtilLogger.WriteLog("SocketException: " + ex.ToString());
             if (sck != null)
             {
-                sck.Shutdown(SocketShutdown.Both);
+                // A broken connection makes Shutdown throw, so it must not skip Close or escape
+                // this callback.
+                try
+                {
+                    sck.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException xcpt)
+                {
+                    ExternalApplicationUtilLogger.WriteLog("SocketException: " + xcpt.ToString());
+                }
                 sck.Close();
             }
 

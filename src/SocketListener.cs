@@ -46,8 +46,9 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
                         }
                         finally
                         {
-                            // Removal sits in finally, so a session leaves the list even when
-                            // Shutdown or Close throws.
+                            // Closing and removal sit in finally, so a session's socket is closed
+                            // and the session leaves the list even when Shutdown or Close throws.
+                            client.Close();
                             clients.RemoveAt(i);
                         }
                     }
@@ -122,7 +123,16 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
 
             if (sock != null)
             {
-                sock.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                // A broken connection makes Shutdown throw, so it must not skip Close or escape
+                // this callback.
+                try
+                {
+                    sock.Shutdown(System.Net.Sockets.SocketShutdown.Both);
+                }
+                catch (SocketException ex2)
+                {
+                    ExternalApplicationUtilLogger.WriteLog("Error SocketException : " + ex2.ToString());
+                }
                 sock.Close();
             }
 

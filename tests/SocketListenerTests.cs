@@ -46,6 +46,10 @@ namespace Pridelio.ExternalApplicationUtil.Tests
                 Assert.Equal("12:two", NextReceived());
                 Say(util11, "three");
                 Assert.Equal("11:three", NextReceived());
+                // A client that closes its side is dropped, so its util has no one to send to.
+                util11.Close();
+                Thread.Sleep(200);
+                Assert.False(Listener.Send(Encoding.ASCII.GetBytes("gone"), 4, 11));
             }
         }
 

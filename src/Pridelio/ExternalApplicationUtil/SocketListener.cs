@@ -201,6 +201,12 @@ namespace Pridelio.ExternalApplicationUtil
                 {
                     Thread.Sleep(20);
                 }
+                // Zero bytes means the client closed its side: the catch below drops and closes
+                // the session instead of receiving again.
+                if (num == 0)
+                {
+                    throw new SocketException((int)SocketError.Disconnecting);
+                }
                 // Receiving is re-armed with a new state object over the same buffer, at most
                 // 131072 bytes (128 KiB) per read.
                 state.dc.BeginReceive(state.dd, 0, 131072, SocketFlags.Partial, new AsyncCallback(this.OnReceive), new ExtUtilConnectionCommons.ab(state.dc, state.dd));
