@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.Threading;
-using Pridelio.ExternalApplicationUtil;
 using static Pridelio.ExternalApplicationUtil.ExtUtilConnectionCommons;
 
 namespace Pridelio.ExternalApplicationUtil;
