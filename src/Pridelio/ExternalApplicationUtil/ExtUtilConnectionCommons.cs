@@ -20,23 +20,23 @@ namespace Pridelio.ExternalApplicationUtil
         /// State of one receive: when it was made, the client socket, the receive buffer and a new
         /// queue for the bytes this receive gets.
         /// </summary>
-        public class ab
+        public class ReceiveState
         {
-            public DateTime db;
-            public Socket dc;
-            public byte[] dd;
-            public DynamicByteQueue de;
+            public DateTime StartTime;
+            public Socket ClientSocket;
+            public byte[] ReceiveBuffer;
+            public DynamicByteQueue DataQueue;
 
-            public ab(Socket socket, byte[] buffer)
+            public ReceiveState(Socket socket, byte[] buffer)
             {
-                this.db = DateTime.Now;
-                this.dc = socket;
-                this.dd = buffer;
-                this.de = new DynamicByteQueue();
+                this.StartTime = DateTime.Now;
+                this.ClientSocket = socket;
+                this.ReceiveBuffer = buffer;
+                this.DataQueue = new DynamicByteQueue();
             }
         }
 
-        public class ConnectionState : ab
+        public class ConnectionState : ReceiveState
         {
             public ConnectionState(Socket socket) : base(socket, new byte[131072])
             {
@@ -44,7 +44,7 @@ namespace Pridelio.ExternalApplicationUtil
 
             public byte[] buffer
             {
-                get { return this.dd; }
+                get { return this.ReceiveBuffer; }
             }
         }
     }

@@ -163,16 +163,16 @@ namespace Pridelio.ExternalApplicationUtil
 
         public void OnReceive(IAsyncResult result)
         {
-            ExtUtilConnectionCommons.ab state = (ExtUtilConnectionCommons.ab)result.AsyncState;
+            ExtUtilConnectionCommons.ReceiveState state = (ExtUtilConnectionCommons.ReceiveState)result.AsyncState;
             try
             {
-                int num = state.dc.EndReceive(result);
+                int num = state.ClientSocket.EndReceive(result);
                 ClientSession session;
                 Monitor.Enter(this.clients);
                 try
                 {
                     session = new ClientSession();
-                    session.ClientSocket = state.dc;
+                    session.ClientSocket = state.ClientSocket;
                     // IndexOf calls ClientSession.Equals, so this throwaway session finds the
                     // stored one wrapping the same socket. An unknown socket throws here and falls
                     // into the cleanup below.
@@ -192,12 +192,12 @@ namespace Pridelio.ExternalApplicationUtil
                 }
                 if (num > 0)
                 {
-                    state.de.Enqueue(state.dd, num);
+                    state.DataQueue.Enqueue(state.ReceiveBuffer, num);
                     // ReceiveOffset is passed by ref so the owner's progress is kept on the stored
                     // session between receives from this client.
-                    this.owner.ReceiveData(state.de, ref session.ReceiveOffset);
+                    this.owner.ReceiveData(state.DataQueue, ref session.ReceiveOffset);
                 }
-                else if (DateTime.Now - state.db < TimeSpan.FromMilliseconds(2.0))
+                else if (DateTime.Now - state.StartTime < TimeSpan.FromMilliseconds(2.0))
                 {
                     Thread.Sleep(20);
                 }
@@ -209,7 +209,7 @@ namespace Pridelio.ExternalApplicationUtil
                 }
                 // Receiving is re-armed with a new state object over the same buffer, at most
                 // 131072 bytes (128 KiB) per read.
-                state.dc.BeginReceive(state.dd, 0, 131072, SocketFlags.Partial, new AsyncCallback(this.OnReceive), new ExtUtilConnectionCommons.ab(state.dc, state.dd));
+                state.ClientSocket.BeginReceive(state.ReceiveBuffer, 0, 131072, SocketFlags.Partial, new AsyncCallback(this.OnReceive), new ExtUtilConnectionCommons.ReceiveState(state.ClientSocket, state.ReceiveBuffer));
             }
             catch (Exception ex)
             {
@@ -220,7 +220,7 @@ namespace Pridelio.ExternalApplicationUtil
                     // RemoveAt does not shift entries still to visit.
                     for (int i = this.clients.Count - 1; i >= 0; i--)
                     {
-                        if (((ClientSession)this.clients[i]).ClientSocket == state.dc)
+                        if (((ClientSession)this.clients[i]).ClientSocket == state.ClientSocket)
                         {
                             this.clients.RemoveAt(i);
                         }
@@ -230,11 +230,11 @@ namespace Pridelio.ExternalApplicationUtil
                 {
                     Monitor.Exit(this.clients);
                 }
-                if (state != null && state.dc != null)
+                if (state != null && state.ClientSocket != null)
                 {
                     try
                     {
-                        state.dc.Close();
+                        state.ClientSocket.Close();
                     }
                     catch (SocketException ex2)
                     {
