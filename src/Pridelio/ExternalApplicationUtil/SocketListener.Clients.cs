@@ -9,7 +9,7 @@ namespace Pridelio.ExternalApplicationUtil;
 internal sealed partial class SocketListener : IExtUtilSocketInterface
 {
     /// <summary>
-    /// Closes and removes every session whose ReceiveOffset equals id. The lock on clients is held
+    /// Closes and removes every session whose UtilId equals id. The lock on clients is held
     /// for the whole pass, so Send and OnAccept cannot change the list meanwhile. Sessions with a
     /// null socket stay in the list.
     /// </summary>
@@ -25,7 +25,7 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
                 ClientSession ClientInfo;
 
                 ClientInfo = (ClientSession)clients[i];
-                if (ClientInfo.ReceiveOffset == id)
+                if (ClientInfo.UtilId == id)
                 {
                     client = ClientInfo.ClientSocket;
                     if (client != null)
@@ -191,7 +191,7 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
     }
 
     /// <summary>
-    /// Sends data to every session whose ReceiveOffset equals id. Returns true when at least one
+    /// Sends data to every session whose UtilId equals id. Returns true when at least one
     /// session matched, and false for an empty list or no match.
     /// </summary>
     public bool Send(byte[] data, int size, int id)
@@ -213,7 +213,7 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
             {
                 ExternalApplicationUtilLogger.WriteLog("\nClient #" + i + " in send");
                 client = (ClientSession)clients[i];
-                if (client != null && client.ReceiveOffset == id)
+                if (client != null && client.UtilId == id)
                 {
                     try
                     {
@@ -248,9 +248,9 @@ internal sealed partial class SocketListener : IExtUtilSocketInterface
                     {
                         ExternalApplicationUtilLogger.WriteLog("CorneaPCToCorneaClientSocket is null");
                     }
-                    else if (client.ReceiveOffset != id)
+                    else if (client.UtilId != id)
                     {
-                        ExternalApplicationUtilLogger.WriteLog("Client id" + client.ReceiveOffset + " does not match known id" + id);
+                        ExternalApplicationUtilLogger.WriteLog("Client id" + client.UtilId + " does not match known id" + id);
                     }
                 }
             }

@@ -19,13 +19,13 @@ namespace Pridelio.ExternalApplicationUtil
         private IExternalUtilSocketOwnerInterface owner;
 
         /// <summary>
-        /// Tracks one connected client and the offset the owner reached in its received data.
+        /// Tracks one connected client and the id of the util it belongs to, which the owner sets.
         /// </summary>
         internal sealed class ClientSession
         {
             public Socket ClientSocket;
 
-            public int ReceiveOffset;
+            public int UtilId;
 
             /// <summary>
             /// Sessions are equal when their sockets' hash codes match, so ClientSocket must be set
@@ -193,9 +193,9 @@ namespace Pridelio.ExternalApplicationUtil
                 if (num > 0)
                 {
                     state.DataQueue.Enqueue(state.ReceiveBuffer, num);
-                    // ReceiveOffset is passed by ref so the owner's progress is kept on the stored
+                    // UtilId is passed by ref so the util id the owner sets is kept on the stored
                     // session between receives from this client.
-                    this.owner.ReceiveData(state.DataQueue, ref session.ReceiveOffset);
+                    this.owner.ReceiveData(state.DataQueue, ref session.UtilId);
                 }
                 else if (DateTime.Now - state.StartTime < TimeSpan.FromMilliseconds(2.0))
                 {
