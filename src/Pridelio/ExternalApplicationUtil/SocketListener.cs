@@ -75,10 +75,9 @@ namespace Pridelio.ExternalApplicationUtil
                     this.started = true;
                 }
                 this.listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                // Port 0 on loopback lets the system pick a free port, read back at 76 after Bind
-                // and published.
-                IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
-                this.listenerSocket.Bind(iPEndPoint);
+                // Port 0 on loopback lets the system pick a free port, read back after Bind and
+                // published.
+                this.listenerSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 this.listenerSocket.Listen(ExtUtilConnectionCommons.MaxConnections);
                 this.listenerSocket.BeginAccept(new AsyncCallback(this.OnAccept), this.listenerSocket);
                 ExtUtilConnectionCommons.Port = ((IPEndPoint)this.listenerSocket.LocalEndPoint).Port;
@@ -89,10 +88,10 @@ namespace Pridelio.ExternalApplicationUtil
                 // logged and rethrown.
                 throw new ApplicationException(ex.Message, ex);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754930755) + ex2.ToString());
-                throw ex2;
+                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754930755) + ex.ToString());
+                throw ex;
             }
         }
 
@@ -118,9 +117,9 @@ namespace Pridelio.ExternalApplicationUtil
                         {
                             ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931587) + ex.ToString());
                         }
-                        catch (ObjectDisposedException ex2)
+                        catch (ObjectDisposedException ex)
                         {
-                            ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931709) + ex2.ToString());
+                            ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931709) + ex.ToString());
                         }
                         finally
                         {
@@ -132,10 +131,10 @@ namespace Pridelio.ExternalApplicationUtil
                     }
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex3.ToString());
-                throw ex3;
+                ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex.ToString());
+                throw ex;
             }
             finally
             {
@@ -149,14 +148,14 @@ namespace Pridelio.ExternalApplicationUtil
                 {
                     this.listenerSocket.Close();
                 }
-                catch (SocketException ex4)
+                catch (SocketException ex)
                 {
-                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931587) + ex4.ToString());
+                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931587) + ex.ToString());
                 }
-                catch (Exception ex5)
+                catch (Exception ex)
                 {
-                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex5.ToString());
-                    throw ex5;
+                    ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754931460) + ex.ToString());
+                    throw ex;
                 }
             }
         }
@@ -166,7 +165,7 @@ namespace Pridelio.ExternalApplicationUtil
             ExtUtilConnectionCommons.ReceiveState state = (ExtUtilConnectionCommons.ReceiveState)result.AsyncState;
             try
             {
-                int num = state.ClientSocket.EndReceive(result);
+                int received = state.ClientSocket.EndReceive(result);
                 ClientSession session;
                 Monitor.Enter(this.clients);
                 try
@@ -176,10 +175,10 @@ namespace Pridelio.ExternalApplicationUtil
                     // IndexOf calls ClientSession.Equals, so this throwaway session finds the
                     // stored one wrapping the same socket. An unknown socket throws here and falls
                     // into the cleanup below.
-                    int num2 = this.clients.IndexOf(session);
-                    if (num2 != -1)
+                    int index = this.clients.IndexOf(session);
+                    if (index != -1)
                     {
-                        session = (this.clients[num2] as ClientSession);
+                        session = this.clients[index] as ClientSession;
                     }
                     else
                     {
@@ -190,9 +189,9 @@ namespace Pridelio.ExternalApplicationUtil
                 {
                     Monitor.Exit(this.clients);
                 }
-                if (num > 0)
+                if (received > 0)
                 {
-                    state.DataQueue.Enqueue(state.ReceiveBuffer, num);
+                    state.DataQueue.Enqueue(state.ReceiveBuffer, received);
                     // UtilId is passed by ref so the util id the owner sets is kept on the stored
                     // session between receives from this client.
                     this.owner.ReceiveData(state.DataQueue, ref session.UtilId);
@@ -203,7 +202,7 @@ namespace Pridelio.ExternalApplicationUtil
                 }
                 // Zero bytes means the client closed its side: the catch below drops and closes
                 // the session instead of receiving again.
-                if (num == 0)
+                if (received == 0)
                 {
                     throw new SocketException((int)SocketError.Disconnecting);
                 }
@@ -240,9 +239,9 @@ namespace Pridelio.ExternalApplicationUtil
                     {
                         ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754932272) + ex2.ToString());
                     }
-                    catch (ObjectDisposedException ex3)
+                    catch (ObjectDisposedException ex2)
                     {
-                        ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754932343) + ex3.ToString());
+                        ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754932343) + ex2.ToString());
                     }
                 }
                 ExternalApplicationUtilLogger.WriteLog(StringTable.ba(754933123) + ex.ToString());
